@@ -45,7 +45,7 @@ namespace createqr {
 				// The stamped copy is written next to the input first, so the input is replaced
 				// only after stamping succeeded.
 				string td = pdfin + "_out.pdf";
-				string qrpng = Path.GetTempPath() + @"qr.png";
+				string qrpng = Path.GetTempPath() + Guid.NewGuid() + @"qr.png";
 
 				string exeloc = Path.GetDirectoryName(
 					Assembly.GetExecutingAssembly().Location);
@@ -60,21 +60,21 @@ namespace createqr {
 
 				// create qr-code via process
 				ASCIIEncoding ae = new ASCIIEncoding();
-				// prepare cmd line for call 
-				string combo = quote(exeloc) 
-					+ @"\bin\qrcode.exe -m 0 -o "
-					+ quote(qrpng)
-					+ @" 2>&1 < "
-					+ quote(data);
+				// prepare argument list for call, the data file goes to stdin
+				ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(exeloc, "bin", "qrcode.exe"),
+					new[] { "-m", "0", "-o", qrpng });
 
-				// start redirected via shell, do not show console
-				ProcessStartInfo psi = new ProcessStartInfo("cmd", "/c " + quote(combo));
+				// start redirected without shell, do not show console
+				psi.RedirectStandardInput = true;
 				psi.RedirectStandardOutput = true;
 				psi.UseShellExecute = false;
 				psi.CreateNoWindow = true;
 				Process proc = new Process();
 				proc.StartInfo = psi;
+				byte[] input = File.ReadAllBytes(data);
 				proc.Start();
+				proc.StandardInput.BaseStream.Write(input);
+				proc.StandardInput.Close();
 
 				// save output in string
 				string result = proc.StandardOutput.ReadToEnd();
@@ -159,8 +159,9 @@ namespace createqr {
 			}
 			catch (Exception e)
 			{
-				// Errors are only printed; the exit code stays zero.
+				// Errors are printed and end the run with exit code 1.
 				Console.WriteLine(e);
+				Environment.Exit(1);
 			}
 		}
 	}

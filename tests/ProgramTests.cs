@@ -45,13 +45,11 @@ namespace createqr.Tests {
 			return path;
 		}
 
-		// runs the built program as the README starts it, with stubs/ first on PATH
+		// runs the built program as the README starts it
 		(int code, string output) run(params string[] args) {
 			var psi = new ProcessStartInfo("dotnet",
 				[Path.Combine(AppContext.BaseDirectory, "createqr.dll"), .. args]);
 			psi.RedirectStandardOutput = true;
-			string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
-			psi.Environment["PATH"] = stubs + ":" + psi.Environment["PATH"];
 			Process proc = Process.Start(psi);
 			string output = proc.StandardOutput.ReadToEnd();
 			proc.WaitForExit();
@@ -79,6 +77,14 @@ namespace createqr.Tests {
 		}
 
 		[Fact]
+		public void DataPathWithSpaceAndAmpersandIsEncoded() {
+			string named = Path.Combine(dir, "Q&A notes.txt");
+			File.Move(data, named);
+			run("-data", named, "-pdf", pdf(), "-outpdf", outp);
+			Assert.Contains(atDefault, page(outp));
+		}
+
+		[Fact]
 		public void FormFieldSetsPlaceAndSize() {
 			run("-data", data, "-pdf", pdf("10,30,40,40"), "-outpdf", outp);
 			Assert.Contains("113.38 0 0 113.38 28.35 643.58 cm", page(outp));
@@ -102,7 +108,7 @@ namespace createqr.Tests {
 			string inp = pdf("1,2");
 			byte[] before = File.ReadAllBytes(inp);
 			var (code, output) = run("-data", data, "-pdf", inp, "-outpdf", outp);
-			Assert.Equal(0, code);
+			Assert.Equal(1, code);
 			Assert.Contains("IndexOutOfRangeException", output);
 			Assert.False(File.Exists(outp));
 			Assert.Equal(before, File.ReadAllBytes(inp));
