@@ -59,7 +59,6 @@ namespace createqr {
 				}
 
 				// create qr-code via process
-				ASCIIEncoding ae = new ASCIIEncoding();
 				// prepare argument list for call, the data file goes to stdin
 				ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(exeloc, "bin", "qrcode.exe"),
 					new[] { "-m", "0", "-o", qrpng });
@@ -91,7 +90,7 @@ namespace createqr {
 				FileStream @out = new FileStream(td, FileMode.Create);
 
 				var pdfReader = new PdfReader(inp,
-					ae.GetBytes("PDF_OWNER_PASSWORD"));
+					Encoding.ASCII.GetBytes("PDF_OWNER_PASSWORD"));
 
 				var stamper = new PdfStamper(pdfReader, @out);
 
